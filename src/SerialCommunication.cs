@@ -450,7 +450,7 @@ public class SerialCommunication : INotifyPropertyChanged
                 // reopens on the requested settings.
                 if((SerialClientHandler.BaudRate != baud || SerialPortName != SerialClientHandler.PortName))
                 {
-                    closeSerialPort(SerialClientHandler);
+                    SerialClientHandler.Close();
                     SerialClientHandler.PortName = SerialPortName;
                     SerialClientHandler.BaudRate = baud;
                     SerialClientHandler.ReceivedBytesThreshold = threshold;

@@ -216,10 +216,14 @@ public class Device
                 Send(Nak);
                 continue;
             }
-            Send(Ack);
             if (closing) {
+                received.SetLength(size);
+                File.WriteAllBytes(Path.Combine(_folder, name), received.ToArray());
+                Console.WriteLine("received " + name + " " + size);
+                Send(Ack);
                 break;
             }
+            Send(Ack);
             if (name == null) {
                 string[] fields = Encoding.ASCII.GetString(data).Split('\0');
                 name = fields[0];
@@ -230,11 +234,6 @@ public class Device
                 received.Write(data, 0, data.Length);
             }
             number++;
-        }
-        if (closing) {
-            received.SetLength(size);
-            File.WriteAllBytes(Path.Combine(_folder, name), received.ToArray());
-            Console.WriteLine("received " + name + " " + size);
         }
         _line.Clear();
         _state = State.Idle;

@@ -12,7 +12,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Threading;
 using Ymodem;
 
 public class Device

@@ -37,12 +37,17 @@ sealed class PtyBoard : IDisposable
         }
     }
 
+    /// <summary>Stops the board, which closes its end; the host's end stays open and hears nothing more.</summary>
+    public void StopBoard()
+    {
+        _device.Stop();
+        _thread.Join();
+    }
+
     public void Dispose()
     {
-        if (_device != null) {
-            _device.Stop();
-            _thread.Join();
-        }
+        if (_device != null)
+            StopBoard();
         _socat.Kill();
         _socat.WaitForExit();
         File.Delete(Host);

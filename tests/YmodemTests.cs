@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 public class YmodemTests
@@ -77,6 +78,17 @@ public class YmodemTests
     }
 
     [Fact]
+    public void UpdateMenuFailsWhenNoBoardAnswers()
+    {
+        using (PtyBoard board = new PtyBoard(false)) {
+            Ymodem.Ymodem ymodem = Uploader(board, "mem.updt");
+            ymodem.Memory = new MemoryStream(Bytes(64 + 1500));
+
+            Assert.False(ymodem.EnterUploadMenu(true));
+        }
+    }
+
+    [Fact]
     public void UploadFtpSendsMemoryAsItStands()
     {
         using (PtyBoard board = new PtyBoard()) {
@@ -89,6 +101,38 @@ public class YmodemTests
 
             Assert.Equal(image, File.ReadAllBytes(Path.Combine(board.Folder, "ftp.bin")));
             Assert.Equal(new[] { true }, _results);
+        }
+    }
+
+    [Fact]
+    public void UploadFtpThrowsWhenTheBoardFallsSilentMidway()
+    {
+        using (PtyBoard board = new PtyBoard()) {
+            Ymodem.Ymodem ymodem = Uploader(board, "ftp.bin");
+            ymodem.Memory = new MemoryStream(Bytes(2 * 1024 + 10));
+            ymodem.NowDownloadProgressEvent += (sender, e) => board.StopBoard();
+
+            Assert.True(ymodem.EnterUploadMenu());
+            Exception thrown = Record.Exception(() => Task.Run(() => ymodem.YmodemUploadFtp()).Wait(30000));
+
+            Assert.Equal("Eductor does not answering", thrown?.InnerException.Message);
+            Assert.Empty(_results);
+        }
+    }
+
+    [Fact]
+    public void UploadFailsWhenTheBoardFallsSilentMidway()
+    {
+        using (PtyBoard board = new PtyBoard()) {
+            Ymodem.Ymodem ymodem = Uploader(board, "fw.bin");
+            ymodem.Path = Path.Combine(board.Folder, "source.bin");
+            File.WriteAllBytes(ymodem.Path, Bytes(8192 + 2 * 1024 + 1));
+            ymodem.NowDownloadProgressEvent += (sender, e) => board.StopBoard();
+
+            Assert.True(ymodem.EnterUploadMenu());
+
+            Assert.True(Task.Run(() => ymodem.YmodemUploadFile()).Wait(30000));
+            Assert.Equal(new[] { false }, _results);
         }
     }
 

@@ -198,7 +198,7 @@ namespace Ymodem
 					}
 				}
 			}
-			return true;
+			return false;
 		}
 
 		public bool EnterUploadMenu()
@@ -231,7 +231,9 @@ namespace Ymodem
 
 				// Switches to the transfer baud rate after unlocking at DeviceBaudRate. Input is
 				// discarded again after the reopen.
-				OpenPort(BaudRate);
+				if (!OpenPort(BaudRate)) {
+					return false;
+				}
 
 				System.Threading.Thread.Sleep(100);
 				SerialPort.DiscardInBuffer();
@@ -264,7 +266,7 @@ namespace Ymodem
 						System.Threading.Thread.Sleep(500);
 						// The file's first 64 bytes go as the header. The 2 s wait below gives the
 						// device time to answer.
-						using (FileStream fs = File.Open(Path, FileMode.Open)) {
+						using (FileStream fs = File.OpenRead(Path)) {
 							BinaryReader fileReader = new BinaryReader(fs, System.Text.Encoding.UTF8);
 							byte[] buffer = fileReader.ReadBytes(64);
 
@@ -332,27 +334,44 @@ namespace Ymodem
 			try {
 				OpenPort(BaudRate);
 				String RxData = "";
+				// Each wait gives up after about 1 s for the first 'C' and about 10 s for any later
+				// reply, and the catch below then reports that the device does not answer.
+				int receiveProcessTimeout = 10;
 				// 'C' is the receiver asking for CRC-16 blocks. After block 0 it sends ACK (0x06)
 				// and then another 'C' before data.
 				while (!RxData.Contains("C")) {
 					System.Threading.Thread.Sleep(100);
 					RxData = SerialPort.ReadExisting();
+
+					if (--receiveProcessTimeout == 0) {
+						throw new TimeoutException();
+					}
 				}
 
 				RxData = "";
 
 				SendYmodemInitialPacket(2, packetNumber, invertedPacketNumber, data, 1024, Path, Memory, FileName, crc);
 
+				receiveProcessTimeout = 1000;
 				while (!RxData.Contains("\u0006")) {
 					System.Threading.Thread.Sleep(10);
 					RxData = SerialPort.ReadExisting();
+
+					if (--receiveProcessTimeout == 0) {
+						throw new TimeoutException();
+					}
 				}
 
 				RxData = "";
 
+				receiveProcessTimeout = 1000;
 				while (!RxData.Contains("C")) {
 					System.Threading.Thread.Sleep(10);
 					RxData = SerialPort.ReadExisting();
+
+					if (--receiveProcessTimeout == 0) {
+						throw new TimeoutException();
+					}
 				}
 
 				int read;
@@ -406,10 +425,15 @@ namespace Ymodem
 
 					RxData = "";
 
+					receiveProcessTimeout = 1000;
 					while (!RxData.Contains("\u0006")) {
 						System.Threading.Thread.Sleep(10);
 
 						RxData = SerialPort.ReadExisting();
+
+						if (--receiveProcessTimeout == 0) {
+							throw new TimeoutException();
+						}
 					}
 				} while (read == 1024);
 			End:
@@ -425,9 +449,14 @@ namespace Ymodem
 
 				RxData = "";
 
+				receiveProcessTimeout = 100;
 				while (!RxData.Contains("\u0006")) {
 					System.Threading.Thread.Sleep(100);
 					RxData = SerialPort.ReadExisting();
+
+					if (--receiveProcessTimeout == 0) {
+						throw new TimeoutException();
+					}
 				}
 			}
 			catch (TimeoutException) {
@@ -491,7 +520,10 @@ namespace Ymodem
 				return;
 			}
 
-			OpenPort(BaudRate);
+			if (!OpenPort(BaudRate)) {
+				DownloadResultEvent?.Invoke(false, new EventArgs());
+				return;
+			}
 
 			try {
 				String RxData = "";
@@ -514,16 +546,31 @@ namespace Ymodem
 
 				SendYmodemInitialPacket(2, packetNumber, invertedPacketNumber, data, 1024, Path, imageMem, FileName, crc);
 
+				// Each later reply is waited for about 10 s, and its lack ends the upload the same way.
+				receiveProcessTimeout = 1000;
 				while (!RxData.Contains("\u0006")) {
 					System.Threading.Thread.Sleep(10);
 					RxData = SerialPort.ReadExisting();
+
+					if (--receiveProcessTimeout == 0) {
+						SerialPort.Close();
+						DownloadResultEvent?.Invoke(false, new EventArgs());
+						return;
+					}
 				}
 
 				RxData = "";
 
+				receiveProcessTimeout = 1000;
 				while (!RxData.Contains("C")) {
 					System.Threading.Thread.Sleep(10);
 					RxData = SerialPort.ReadExisting();
+
+					if (--receiveProcessTimeout == 0) {
+						SerialPort.Close();
+						DownloadResultEvent?.Invoke(false, new EventArgs());
+						return;
+					}
 				}
 
 				int read;
@@ -566,9 +613,16 @@ namespace Ymodem
 					NowDownloadProgressEvent?.Invoke(per, new EventArgs());
 					RxData = "";
 
+					receiveProcessTimeout = 1000;
 					while (!RxData.Contains("\u0006")) {
 						System.Threading.Thread.Sleep(10);
 						RxData = SerialPort.ReadExisting();
+
+						if (--receiveProcessTimeout == 0) {
+							SerialPort.Close();
+							DownloadResultEvent?.Invoke(false, new EventArgs());
+							return;
+						}
 					}
 				} while (read == 1024);
 			End:
@@ -583,9 +637,16 @@ namespace Ymodem
 
 				RxData = "";
 
+				receiveProcessTimeout = 100;
 				while (!RxData.Contains("\u0006")) {
 					System.Threading.Thread.Sleep(100);
 					RxData = SerialPort.ReadExisting();
+
+					if (--receiveProcessTimeout == 0) {
+						SerialPort.Close();
+						DownloadResultEvent?.Invoke(false, new EventArgs());
+						return;
+					}
 				}
 			}
 			catch (TimeoutException) {

@@ -264,9 +264,9 @@ public class SerialCommunication : INotifyPropertyChanged
                 timeoutcounter--;
             }
         }
-        // Using up every poll throws ArgumentNullException, so callers see a timeout as that
-        // exception rather than as a false return.
-        if(timeouts == 0)
+        // Using up every poll with no reply throws ArgumentNullException, so callers see a timeout as
+        // that exception rather than as a false return.
+        if(timeouts == 0 && (stringCheck == string.Empty ? string.IsNullOrEmpty(a) : !a.Contains(stringCheck)))
             throw new ArgumentNullException();
         return true;
     }
@@ -294,7 +294,7 @@ public class SerialCommunication : INotifyPropertyChanged
             else
                 a = SerialClientHandler.ReadExisting();
         }
-        if(timeouts == 0)
+        if(timeouts == 0 && a == string.Empty)
             throw new ArgumentNullException();
         return a;
     }
@@ -312,7 +312,7 @@ public class SerialCommunication : INotifyPropertyChanged
         {
             Thread.Sleep(intervalms);
         }
-        if (timeouts == 0)
+        if (timeouts == 0 && !a.Contains(check))
             throw new ArgumentNullException();
         return a;
     }
@@ -342,10 +342,17 @@ public class SerialCommunication : INotifyPropertyChanged
                         // just open available serial port
                         foreach (string com in SerialPort.GetPortNames()) // this is WRONG, it should have to retrieve serial information and use the correct port not opening same device twice or individually
                         {
-                            SerialClientHandler.PortName = com;
-                            SerialClientHandler.Open();
-                            if (SerialClientHandler.IsOpen)
-                                return true;
+                            try
+                            {
+                                SerialClientHandler.PortName = com;
+                                SerialClientHandler.Open();
+                                if (SerialClientHandler.IsOpen)
+                                    return true;
+                            }
+                            catch (Exception)
+                            {
+                                // A port that fails to open is passed over for the next one.
+                            }
                         }
                     }
                     catch(Exception)
@@ -431,10 +438,17 @@ public class SerialCommunication : INotifyPropertyChanged
                         // just open available serial port
                         foreach (string com in l) // this is WRONG, it should have to retrieve serial information and use the correct port not opening same device twice or individually
                         {
-                            SerialClientHandler.PortName = com;
-                            SerialClientHandler.Open();
-                            if (SerialClientHandler.IsOpen)
-                                return true;
+                            try
+                            {
+                                SerialClientHandler.PortName = com;
+                                SerialClientHandler.Open();
+                                if (SerialClientHandler.IsOpen)
+                                    return true;
+                            }
+                            catch (Exception)
+                            {
+                                // A port that fails to open is passed over for the next one.
+                            }
                         }
                     }
                     catch (Exception)

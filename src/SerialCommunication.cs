@@ -116,7 +116,7 @@ public class SerialCommunication : INotifyPropertyChanged
         string[] serial = SerialPort.GetPortNames();
         IReadOnlyList<BluetoothComPortFinder.BluetoothComPort> btports = BluetoothComPortFinder.BluetoothComPort.FindAll();
         List<string> BtincomingPorts = new List<string>();
-        var btports2 = GetBluetoothPort();
+        var pairedBluetoothPorts = GetBluetoothPort();
 
         for (int x = 0; x < serial.Length; x++)
         {
@@ -154,15 +154,15 @@ public class SerialCommunication : INotifyPropertyChanged
 
     public string BluetoothGetCOMonly(string text)
     {
-        string deviceID = "";
+        string portName = "";
         // Non-Bluetooth entries give "". IndexOf cannot return -1 here, because "(BT)" itself
         // contains '('.
         if (text.Contains("(BT)"))
         {
             int end = text.IndexOf("(", StringComparison.Ordinal);
-            deviceID = text.Substring(0, end);
+            portName = text.Substring(0, end);
         }
-        return deviceID;
+        return portName;
     }
 
     /// <summary>
@@ -171,25 +171,23 @@ public class SerialCommunication : INotifyPropertyChanged
     /// <param name="com"> Desired com port </param>
     public void connect(string com)
     {
-        string SelectedPort = com;
         // Only the empty string returns early. A null com throws on Contains below.
-        if (SelectedPort == string.Empty) // if com var is empty
+        if (com == string.Empty) // if com var is empty
         {
             return;
         }
-        if (SelectedPort.Contains("(BT)")) // is bluetooth
+        if (com.Contains("(BT)")) // is bluetooth
         {
-            int end = SelectedPort.IndexOf("(", StringComparison.Ordinal); //endcode last char before space
-            string portName = SelectedPort.Substring(0, end); // get com portname
-            SerialPortName = portName; 
+            int end = com.IndexOf("(", StringComparison.Ordinal); //endcode last char before space
+            SerialPortName = com.Substring(0, end); // get com portname
             UsingBluetoothModule = true; // use bluetooth module
             // The module name keeps the text from the first '(' onward, for example "(name)(BT)",
             // and is shown that way in ConnectionStatus.
-            BluetoothModuleName = SelectedPort.Substring(end, SelectedPort.Length - end); // get device name
+            BluetoothModuleName = com.Substring(end, com.Length - end); // get device name
         }
         else
         {
-            SerialPortName = SelectedPort;
+            SerialPortName = com;
             UsingBluetoothModule = false;
         }
         // The port is opened at 115200 baud with a ReceivedBytesThreshold of 1.
@@ -226,15 +224,15 @@ public class SerialCommunication : INotifyPropertyChanged
         // out twice. retrylimit must not be zero, so timeoutms must be at least resendtry *
         // intervalCheckms, or the modulo below throws.
         int retrylimit = timeoutms / resendtry / intervalCheckms; // retry interval
-        int timeoutcounter = timeoutms / intervalCheckms; ;
-        string a = "";
+        int timeoutcounter = timeoutms / intervalCheckms;
+        string response = "";
 
         // Stale bytes are dropped so that only replies to this command can end the wait.
         SerialClientHandler.DiscardInBuffer(); // cleanup the serial buffer to not get stuck when PC is not alive and the buffer is full of data
         if (stringCheck == string.Empty)
         {
             // With no stringCheck, any received text ends the wait.
-            while (timeouts != 0 && string.IsNullOrEmpty(a)) // check until timeout reached or response is not null
+            while (timeouts != 0 && string.IsNullOrEmpty(response)) // check until timeout reached or response is not null
             { 
                 // An empty command only polls for incoming data and sends nothing.
                 if (command != string.Empty) // retry if no response and threshold is not reached
@@ -243,7 +241,7 @@ public class SerialCommunication : INotifyPropertyChanged
                         SerialClientHandler.WriteLine(command);
                 }
                 Thread.Sleep(intervalCheckms); // wait at least 100ms for the device to proccess command and then get response
-                a += SerialClientHandler.ReadExisting(); 
+                response += SerialClientHandler.ReadExisting(); 
                 timeouts--;
                 timeoutcounter--;
             }
@@ -251,7 +249,7 @@ public class SerialCommunication : INotifyPropertyChanged
         else
         {
             // Text builds up across polls, so a match split over two reads is still found.
-            while (timeouts != 0 && !a.Contains(stringCheck)) // Silly because if bluetooth or serial module does not work it will keep the command stuck on 100ms forever
+            while (timeouts != 0 && !response.Contains(stringCheck)) // Silly because if bluetooth or serial module does not work it will keep the command stuck on 100ms forever
             {
                 if (command != string.Empty)
                 {
@@ -259,14 +257,14 @@ public class SerialCommunication : INotifyPropertyChanged
                         SerialClientHandler.WriteLine(command);
                 }
                 Thread.Sleep(intervalCheckms); // wait at least 100ms for the device to proccess command and then get response
-                a += SerialClientHandler.ReadExisting();
+                response += SerialClientHandler.ReadExisting();
                 timeouts--;
                 timeoutcounter--;
             }
         }
         // Using up every poll with no reply throws ArgumentNullException, so callers see a timeout as
         // that exception rather than as a false return.
-        if(timeouts == 0 && (stringCheck == string.Empty ? string.IsNullOrEmpty(a) : !a.Contains(stringCheck)))
+        if(timeouts == 0 && (stringCheck == string.Empty ? string.IsNullOrEmpty(response) : !response.Contains(stringCheck)))
             throw new ArgumentNullException();
         return true;
     }
@@ -282,39 +280,39 @@ public class SerialCommunication : INotifyPropertyChanged
     public string ReadCommandTimeout(string command, int timeoutms, int intervalms, bool readline = true)
     {
         int timeouts = timeoutms / intervalms;
-        string a = "";
+        string response = "";
         SerialClientHandler.DiscardInBuffer();
         // The command is resent on every pass until a non-empty reply arrives.
-        for (; timeouts != 0 && a == string.Empty; timeouts--)
+        for (; timeouts != 0 && response == string.Empty; timeouts--)
         {
             SerialClientHandler.WriteLine(command);
             Thread.Sleep(intervalms);
             if (readline)
-                a = SerialClientHandler.ReadLine();
+                response = SerialClientHandler.ReadLine();
             else
-                a = SerialClientHandler.ReadExisting();
+                response = SerialClientHandler.ReadExisting();
         }
-        if(timeouts == 0 && a == string.Empty)
+        if(timeouts == 0 && response == string.Empty)
             throw new ArgumentNullException();
-        return a;
+        return response;
     }
 
     public string ReadCommandTimeout(string command, int timeoutms, int intervalms, string check)
     {
         int timeouts = timeoutms / intervalms;
-        string a = "";
+        string response = "";
         SerialClientHandler.DiscardInBuffer();
         Thread.Sleep(intervalms);
         SerialClientHandler.WriteLine(command);
         // The read runs after each sleep, and the command is written only once. If check is empty,
         // Contains is true at once and "" is returned without reading.
-        for (; timeouts != 0 && !a.Contains(check); a += SerialClientHandler.ReadExisting(), timeouts--)
+        for (; timeouts != 0 && !response.Contains(check); response += SerialClientHandler.ReadExisting(), timeouts--)
         {
             Thread.Sleep(intervalms);
         }
-        if (timeouts == 0 && !a.Contains(check))
+        if (timeouts == 0 && !response.Contains(check))
             throw new ArgumentNullException();
-        return a;
+        return response;
     }
 
     #region serial_interface

@@ -482,36 +482,35 @@ namespace Ymodem
 
 			if (Path != null) {
 				if (Path.EndsWith(".bin")) {
-					System.IO.FileStream Buffer = new FileStream(Path, FileMode.Open, FileAccess.Read);
+					FileStream fileStream = new FileStream(Path, FileMode.Open, FileAccess.Read);
 					// .bin images skip BootLoaderSize bytes and drop the last byte. A 73729-byte
 					// file with BootLoaderSize 8192 gives 65536 bytes starting at offset 8192.
-					byte[] imageData = new byte[Buffer.Length - BootLoaderSize - 0x00000001];
-					Buffer.Seek(BootLoaderSize, SeekOrigin.Begin);
-					Buffer.Read(imageData, 0, (int)(Buffer.Length - BootLoaderSize - 0x00000001));
+					byte[] imageData = new byte[fileStream.Length - BootLoaderSize - 1];
+					fileStream.Seek(BootLoaderSize, SeekOrigin.Begin);
+					fileStream.Read(imageData, 0, (int)(fileStream.Length - BootLoaderSize - 1));
 					imageMem = new MemoryStream(imageData);
-					Buffer.Close();
+					fileStream.Close();
 				}
 				else if (Path.EndsWith(".updt")) {
-					System.IO.FileStream Buffer = new FileStream(Path, FileMode.Open, FileAccess.Read);
+					FileStream fileStream = new FileStream(Path, FileMode.Open, FileAccess.Read);
 					// .updt images skip the 64-byte header, which EnterUploadMenu sends on its
 					// own.
-					byte[] imageData = new byte[Buffer.Length - 64];
+					byte[] imageData = new byte[fileStream.Length - 64];
 
-					Buffer.Seek(64, SeekOrigin.Begin);
+					fileStream.Seek(64, SeekOrigin.Begin);
 
-					Buffer.Read(imageData, 0, (int)(Buffer.Length - 64));
+					fileStream.Read(imageData, 0, (int)(fileStream.Length - 64));
 					imageMem = new MemoryStream(imageData);
-					Buffer.Close();
+					fileStream.Close();
 				}
 			}
 
 			// Stream data replaces any image read from Path, again without its first 64 bytes. It
 			// also moves Memory's position.
 			if (streamdata) {
-				MemoryStream imageDataF = Memory;
-				byte[] imageData = new byte[imageDataF.Length - 64];
-				imageDataF.Seek(64, SeekOrigin.Begin);
-				imageDataF.Read(imageData, 0, (int)(imageDataF.Length - 64));
+				byte[] imageData = new byte[Memory.Length - 64];
+				Memory.Seek(64, SeekOrigin.Begin);
+				Memory.Read(imageData, 0, (int)(Memory.Length - 64));
 				imageMem = new MemoryStream(imageData);
 			}
 
@@ -667,7 +666,6 @@ namespace Ymodem
 				throw new ArgumentNullException("crc");
 			}
 
-			String fileName = filename;
 			String fileSize = mem.Length.ToString();
 
 			int t;
@@ -676,8 +674,8 @@ namespace Ymodem
 			// "fw.bin" gives "fw.bin\0" followed by "65536\0". Each char keeps only its low byte.
 			// Name, size and two NULs must fit in data, or indexing throws. A null name leaves the
 			// name empty.
-			for (t = 0; t < fileName?.Length && fileName.ToCharArray()[t] != 0; t++) {
-				data[t] = (byte)fileName.ToCharArray()[t];
+			for (t = 0; t < filename?.Length && filename.ToCharArray()[t] != 0; t++) {
+				data[t] = (byte)filename.ToCharArray()[t];
 			}
 
 			data[t] = 0;
